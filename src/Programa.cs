@@ -227,12 +227,14 @@ namespace RakionActualizador
         /// <summary>
         /// Example: raiz "C:\Rakion" and rel "juego/a.pak" give "C:\Rakion\juego\a.pak".
         /// GetFullPath resolves any ".." before the prefix check, and rel naming the root itself
-        /// fails because a backslash must follow it.
+        /// fails because a separator must follow it. Uses the platform's separator, so it works
+        /// on Mono too.
         /// </summary>
         public static string Simple(string raiz, string rel)
         {
-            string combinado = Path.GetFullPath(Path.Combine(raiz, rel.Replace('/', '\\')));
-            if (!combinado.StartsWith(raiz.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            char sep = Path.DirectorySeparatorChar;
+            string combinado = Path.GetFullPath(Path.Combine(raiz, rel.Replace('/', sep)));
+            if (!combinado.StartsWith(raiz.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("ruta fuera de la carpeta: " + rel);
             return combinado;
         }
@@ -245,10 +247,11 @@ namespace RakionActualizador
         /// <summary>
         /// Adds the \\?\ long-path prefix; a UNC path \\server\share becomes \\?\UNC\server\share,
         /// and an already prefixed path is left alone. The prefix turns off Windows path
-        /// normalization, so Completa calls Simple first.
+        /// normalization, so Completa calls Simple first. Off Windows the path is left alone.
         /// </summary>
         public static string L(string p)
         {
+            if (Path.DirectorySeparatorChar != '\\') return p;
             if (p.StartsWith(@"\\?\")) return p;
             if (p.StartsWith(@"\\")) return @"\\?\UNC\" + p.Substring(2);
             return @"\\?\" + p;
