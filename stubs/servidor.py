@@ -39,6 +39,5 @@ class Manejador(http.server.SimpleHTTPRequestHandler):
         super().do_GET()
 
 
-escribir_manifiesto()
 http.server.ThreadingHTTPServer(("127.0.0.1", o.puerto),
                                 functools.partial(Manejador, directory=o.carpeta)).serve_forever()
