@@ -208,7 +208,8 @@ namespace RakionActualizador
         /// <summary>
         /// Examples: "lanzador.exe" passes; "juego/../x" fails on the ".." segment; "datos/a.txt"
         /// fails because it has a slash and is outside juego/; "juego/_actualizador/x" fails
-        /// because that folder is reserved. Empty segments reject doubled or trailing slashes.
+        /// because that folder is reserved, as do "juego/_actualizador" and "juego/_actualizador./x",
+        /// which Windows resolves to it. Empty segments reject doubled or trailing slashes.
         /// </summary>
         public static void Validar(string r)
         {
@@ -218,7 +219,7 @@ namespace RakionActualizador
                 foreach (string seg in r.Split('/'))
                     if (seg.Length == 0 || seg == "." || seg == "..") ok = false;
             if (ok &&
-                (r.StartsWith(Interna, StringComparison.OrdinalIgnoreCase) ||
+                ((string.Join("/", Array.ConvertAll(r.Split('/'), s => s.TrimEnd('.', ' '))) + "/").StartsWith(Interna, StringComparison.OrdinalIgnoreCase) ||
                  (!r.StartsWith(Juego, StringComparison.OrdinalIgnoreCase) && r.Contains("/"))))
                 ok = false;
             if (!ok) throw new InvalidDataException("ruta no permitida en el manifiesto: " + r);

@@ -244,7 +244,7 @@ namespace RakionActualizador
         {
             Rutas.Validar("Actualizador.exe");
             Rutas.Validar("juego/datos/a.pak");
-            foreach (string mala in new[] { "", "/a", "juego\\a", "c:a", "juego//a", "datos/a", "juego/_actualizador/x", "juego/./a" })
+            foreach (string mala in new[] { "", "/a", "juego\\a", "c:a", "juego//a", "datos/a", "juego/_actualizador/x", "juego/_actualizador", "juego/_actualizador /x", "juego/./a" })
                 Assert.Throws<InvalidDataException>(() => Rutas.Validar(mala));
             Assert.Throws<InvalidDataException>(() => Rutas.Simple(raiz, "../fuera"));
             Assert.Throws<InvalidDataException>(() => Rutas.Simple(raiz, "."));
