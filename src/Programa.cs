@@ -242,7 +242,7 @@ namespace RakionActualizador
 
         public static string Completa(string raiz, string rel)
         {
-            return L(Simple(raiz, rel));
+            return Larga(Simple(raiz, rel));
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace RakionActualizador
         /// and an already prefixed path is left alone. The prefix turns off Windows path
         /// normalization, so Completa calls Simple first. Off Windows the path is left alone.
         /// </summary>
-        public static string L(string p)
+        public static string Larga(string p)
         {
             if (Path.DirectorySeparatorChar != '\\') return p;
             if (p.StartsWith(@"\\?\")) return p;
